@@ -1,0 +1,26 @@
+using System;
+using Microsoft.Extensions.DependencyInjection;
+using Talbezo.Configuration;
+using Talbezo.Web.Events.Handlers;
+using Umbraco.Cms.Core.DependencyInjection;
+using Umbraco.Cms.Core.Notifications;
+using Umbraco.Extensions;
+
+namespace Talbezo.Extensions;
+
+public static class UmbracoBuilderExtensions
+{
+    /// <summary>Adds Talbezo to the site, with the configuration that <paramref name="configure"/> writes.</summary>
+    public static IUmbracoBuilder AddTalbezo(this IUmbracoBuilder builder, Action<TalbezoConfig> configure)
+    {
+        var config = new TalbezoConfig();
+        configure(config);
+
+        builder.Services.AddSingleton(config);
+        builder.Services.AddSingleton(new Lazy<TalbezoConfig>(config));
+
+        builder.AddNotificationHandler<UmbracoApplicationStartingNotification, PublishTalbezoStarting>();
+
+        return builder;
+    }
+}
