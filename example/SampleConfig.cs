@@ -2,9 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
+using System.Text;
 using Talbezo.Configuration;
+using Talbezo.Configuration.Actions;
 using Talbezo.Configuration.Collections;
 using Talbezo.Configuration.Editors;
+using Talbezo.Models;
+using Talbezo.Services;
 using Umbraco.Cms.Core;
 using Umbraco.Cms.Core.Models.Entities;
 using Umbraco.Cms.Core.Services;
@@ -30,6 +34,19 @@ public static class SampleConfig
         Expression<Func<Person, bool>> admins = x => x.Role == "Admin";
         people.Cards.Add(new TalbezoCardConfig { Alias = "admins", Name = "Admins", Icon = "icon-crown", WhereClause = admins });
         people.DataViewsBuilder = new(typeof(PeopleDataViewsBuilder));
+        var exportSettings = new TalbezoSettingsConfig { SettingsType = typeof(ExportSettings) };
+        var export = new TalbezoEditorFieldsetConfig { Name = "Export" };
+        export.Fields.Add(new TalbezoEditorFieldConfig { Property = Property<ExportSettings>(nameof(ExportSettings.Separator)), Label = "Separator", IsRequired = true });
+        exportSettings.Fieldsets.Add(export);
+        people.AddAction(new TalbezoActionConfig
+        {
+            Alias = "export",
+            Name = "Export",
+            Icon = "icon-download",
+            ActionType = typeof(ExportPeopleAction),
+            ResultType = typeof(TalbezoFileActionResult),
+            Settings = exportSettings,
+        });
 
         var archive = staff.AddChild(new TalbezoFolderConfig { Alias = "archive", Name = "Archive", Icon = "icon-folder", Ordinal = 1 });
         var alumni = archive.AddChild(People("alumni", "Former colleague", "Alumni"));
@@ -119,4 +136,37 @@ public class PeopleDataViewsBuilder : TalbezoDataViewsBuilder<Person>
 
     public override Expression<Func<Person, bool>> GetDataViewWhereClause(string dataViewAlias)
         => dataViewAlias == "left" ? x => x.Left : x => !x.Left;
+}
+
+public class ExportSettings
+{
+    public string Separator { get; set; } = ",";
+}
+
+/// <summary>Exports the chosen people as a CSV file.</summary>
+public class ExportPeopleAction : ITalbezoAction
+{
+    private readonly TalbezoConfig _config;
+    private readonly TalbezoEntityService _entityService;
+
+    public ExportPeopleAction(TalbezoConfig config, TalbezoEntityService entityService)
+    {
+        _config = config;
+        _entityService = entityService;
+    }
+
+    public TalbezoActionResult Execute(string collectionAlias, object[] entityIds, object settings)
+    {
+        var separator = ((ExportSettings)settings)?.Separator ?? ",";
+        var people = _entityService.GetEntitiesByIds(_config.Collections[collectionAlias], entityIds).Cast<Person>().ToList();
+        var csv = string.Join("\n", people.Select(x => string.Join(separator, x.Id, x.Name, x.Email, x.Role)));
+        return new TalbezoFileActionResult
+        {
+            Success = true,
+            FileBytes = Encoding.UTF8.GetBytes(csv),
+            FileName = "people.csv",
+            FileType = "text/csv",
+            Notification = new() { Title = "Exported", Description = $"{people.Count} people" },
+        };
+    }
 }

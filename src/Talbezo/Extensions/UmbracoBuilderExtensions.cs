@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Extensions.DependencyInjection;
 using Talbezo.Configuration;
+using Talbezo.Services;
 using Talbezo.Web.Events.Handlers;
 using Umbraco.Cms.Core.DependencyInjection;
 using Umbraco.Cms.Core.Notifications;
@@ -18,6 +19,7 @@ public static class UmbracoBuilderExtensions
 
         builder.Services.AddSingleton(config);
         builder.Services.AddSingleton(new Lazy<TalbezoConfig>(config));
+        builder.Services.AddScoped<TalbezoEntityService>();
 
         builder.AddNotificationHandler<UmbracoApplicationStartingNotification, PublishTalbezoStarting>();
 
