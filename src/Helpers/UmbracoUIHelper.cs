@@ -377,7 +377,7 @@ namespace Talbezo.Web.Helpers
                         {
                             var copyMe = items[tree];
 
-                            var newItem = new Tree(sortOrder: 0, sectionAlias: cfg.SectionAlias, treeGroup: copyMe.TreeGroup, treeAlias: cfg.Alias, treeTitle: cfg.Name, treeUse: TreeUse.Main, controllerType: typeof(TalbezoTreeController), atRoot: false);
+                            var newItem = new Tree(sortOrder: 0, applicationAlias: cfg.SectionAlias, group: copyMe.TreeGroup, alias: cfg.Alias, title: cfg.Name, use: TreeUse.Main, treeControllerType: typeof(TalbezoTreeController), isSingleNodeTree: false);
 
                             if (cfg.RelativePosition.Type == TalbezoRelativePositionType.Before)
                             {
@@ -393,7 +393,7 @@ namespace Talbezo.Web.Helpers
                     }
                     if (!inserted)
                     {
-                        var newItem = new Tree(sortOrder: 0, sectionAlias: cfg.SectionAlias, treeGroup: cfg.GroupAlias, treeAlias: cfg.Alias, treeTitle: cfg.Name, treeUse: TreeUse.Main, controllerType: typeof(TalbezoTreeController), atRoot: false); items.Add(newItem);
+                        var newItem = new Tree(sortOrder: 0, applicationAlias: cfg.SectionAlias, group: cfg.GroupAlias, alias: cfg.Alias, title: cfg.Name, use: TreeUse.Main, treeControllerType: typeof(TalbezoTreeController), isSingleNodeTree: false); items.Add(newItem);
                     }
                 });
 

@@ -14,7 +14,7 @@ public class BackOfficeSecurityStandIn : IBackOfficeSecurityAccessor, IBackOffic
 {
     public BackOfficeSecurityStandIn(IConfiguration configuration)
     {
-        var user = new User(new GlobalSettings(), "Administrator", "admin@example.com", "admin", string.Empty) { Id = Constants.Security.SuperUserId };
+        var user = new User(new GlobalSettings(), "Administrator", "admin@example.com", "admin", "stand-in: no password") { Id = Constants.Security.SuperUserId };
         foreach (var alias in (configuration["StandIn:UserGroups"] ?? "admin").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             user.AddGroup(new ReadOnlyUserGroup(0, alias, null, null, null, alias, new[] { "content", "media", "settings" }, Array.Empty<string>()));

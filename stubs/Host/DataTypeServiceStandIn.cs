@@ -8,6 +8,7 @@ using Umbraco.Cms.Core.IO;
 using Umbraco.Cms.Core.Models;
 using Umbraco.Cms.Core.PropertyEditors;
 using Umbraco.Cms.Core.Serialization;
+using Umbraco.Cms.Core.Services;
 
 namespace Umbraco.Cms.StandIn;
 
@@ -15,17 +16,17 @@ public class DataTypeServiceStandIn
 {
     private readonly List<IDataType> _dataTypes;
 
-    public DataTypeServiceStandIn(IDataValueEditorFactory valueEditorFactory, IIOHelper ioHelper, IConfigurationEditorJsonSerializer serializer)
+    public DataTypeServiceStandIn(IDataValueEditorFactory valueEditorFactory, IIOHelper ioHelper, IEditorConfigurationParser parser, IConfigurationEditorJsonSerializer serializer)
     {
         _dataTypes = new List<IDataType>
         {
-            new DataType(new TextBoxPropertyEditor(valueEditorFactory, ioHelper), serializer)
+            new DataType(new TextBoxPropertyEditor(valueEditorFactory, ioHelper, parser), serializer)
             {
                 Id = Constants.DataTypes.Textbox,
                 Key = Constants.DataTypes.Guids.TextstringGuid,
                 Name = "Textstring",
             },
-            new DataType(new LabelPropertyEditor(valueEditorFactory, ioHelper), serializer)
+            new DataType(new LabelPropertyEditor(valueEditorFactory, ioHelper, parser), serializer)
             {
                 Id = Constants.DataTypes.LabelString,
                 Key = Constants.DataTypes.Guids.LabelStringGuid,
@@ -46,11 +47,12 @@ public class DataTypeServiceStandIn
 public class TextBoxPropertyEditor : DataEditor
 {
     private readonly IIOHelper _ioHelper;
+    private readonly IEditorConfigurationParser _parser;
 
-    public TextBoxPropertyEditor(IDataValueEditorFactory dataValueEditorFactory, IIOHelper ioHelper)
-        : base(dataValueEditorFactory) => _ioHelper = ioHelper;
+    public TextBoxPropertyEditor(IDataValueEditorFactory dataValueEditorFactory, IIOHelper ioHelper, IEditorConfigurationParser parser)
+        : base(dataValueEditorFactory) => (_ioHelper, _parser) = (ioHelper, parser);
 
     protected override IDataValueEditor CreateValueEditor() => DataValueEditorFactory.Create<TextOnlyValueEditor>(Attribute!);
 
-    protected override IConfigurationEditor CreateConfigurationEditor() => new TextboxConfigurationEditor(_ioHelper);
+    protected override IConfigurationEditor CreateConfigurationEditor() => new TextboxConfigurationEditor(_ioHelper, _parser);
 }

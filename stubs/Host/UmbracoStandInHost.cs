@@ -3,21 +3,26 @@
 // the back-office routes. At start it publishes Core's UmbracoApplicationStartingNotification, as Umbraco does.
 using System;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ApplicationParts;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Umbraco.Cms.Core;
+using Umbraco.Cms.Core.Cache;
 using Umbraco.Cms.Core.Composing;
 using Umbraco.Cms.Core.Configuration.Models;
 using Umbraco.Cms.Core.DependencyInjection;
 using Umbraco.Cms.Core.Events;
 using Umbraco.Cms.Core.IO;
+using Umbraco.Cms.Core.Manifest;
 using Umbraco.Cms.Core.Notifications;
 using Umbraco.Cms.Core.Security;
 using Umbraco.Cms.Core.Serialization;
@@ -43,7 +48,14 @@ public static class UmbracoStandInHost
         var typeLoader = new TypeLoader(new TypeFinder(loggerFactory.CreateLogger<TypeFinder>(), assemblyProvider, null), loggerFactory.CreateLogger<TypeLoader>(), null);
 
         var services = builder.Services;
-        services.AddControllers();
+        services.AddControllers().ConfigureApplicationPartManager(x =>
+        {
+            // As Umbraco does: the controllers of every assembly that builds on Umbraco.
+            foreach (var assembly in assemblyProvider.Assemblies.Where(a => x.ApplicationParts.All(p => p.Name != a.GetName().Name)))
+            {
+                x.ApplicationParts.Add(new AssemblyPart(assembly));
+            }
+        }).AddNewtonsoftJson();
         services.AddHttpContextAccessor();
         services.AddSingleton<Core.Hosting.IHostingEnvironment, HostingEnvironmentStandIn>();
         services.AddSingleton<IIOHelper, IOHelperLinux>();
@@ -51,8 +63,17 @@ public static class UmbracoStandInHost
         services.AddSingleton<JsonSerializerStandIn>();
         services.AddSingleton<IJsonSerializer>(x => x.GetRequiredService<JsonSerializerStandIn>());
         services.AddSingleton<IConfigurationEditorJsonSerializer>(x => x.GetRequiredService<JsonSerializerStandIn>());
+        services.AddSingleton<IEditorConfigurationParser, EditorConfigurationParserStandIn>();
+        services.AddSingleton<IMenuItemCollectionFactory, MenuItemCollectionFactory>();
+        services.AddSingleton(x => new LocalizedTextServiceFileSources(
+            x.GetRequiredService<ILogger<LocalizedTextServiceFileSources>>(),
+            x.GetRequiredService<AppCaches>(),
+            new DirectoryInfo(x.GetRequiredService<Core.Hosting.IHostingEnvironment>().MapPathContentRoot("config/lang")),
+            Array.Empty<LocalizedTextServiceSupplementaryFileSource>(),
+            new EmbeddedFileProvider(typeof(Constants).Assembly, "Umbraco.Cms.Core.EmbeddedResources.Lang").GetDirectoryContents(string.Empty)));
         services.AddSingleton<IBackOfficeSecurityAccessor, BackOfficeSecurityStandIn>();
         services.AddSingleton(x => StandInProxy<IDataTypeService>.Create(ActivatorUtilities.CreateInstance<DataTypeServiceStandIn>(x)));
+        services.AddSingleton(StandInProxy<IManifestParser>.Create(new ManifestParserStandIn()));
         services.AddSingleton(x => StandInProxy<IEntityService>.Create(ActivatorUtilities.CreateInstance<EntityServiceStandIn>(x)));
 
         var treeControllers = typeLoader.GetTypesWithAttribute<TreeControllerBase, TreeAttribute>().ToList();

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -41,13 +42,16 @@ public sealed class TreeAttribute : Attribute
     public bool IsSingleNodeTree { get; set; }
 }
 
+[DataContract(Name = "node", Namespace = "")]
 public class TreeRootNode : TreeNode
 {
     private TreeRootNode(string section)
         : base(Constants.System.RootString, null, null, null) => AdditionalData["section"] = section;
 
+    [DataMember(Name = "children")]
     public IEnumerable<TreeNode> Children { get; private set; }
 
+    [DataMember(Name = "isGroup")]
     public bool IsGroup { get; private set; }
 
     public static TreeRootNode CreateGroupNode(IEnumerable<TreeNode> children, string section)

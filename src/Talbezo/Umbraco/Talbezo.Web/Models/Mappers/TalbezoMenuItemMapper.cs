@@ -58,7 +58,7 @@ namespace Talbezo.Web.Models.Mappers
         /// <param name="konstrutkAction"></param>
         /// <param name="entityId">The ID of the current entity that the action is being executed for. Will be null for collection actions.</param>
         /// <returns></returns>
-        public static MenuItem ToUmbracoMenuItem(ITalbezoActionBase konstrutkAction, TalbezoActionType actionType, bool actionHasSettings, string collectionAlias, object entityId = null)
+        public static MenuItem ToUmbracoMenuItem(this ITalbezoActionBase konstrutkAction, TalbezoActionType actionType, bool actionHasSettings, string collectionAlias, object entityId = null)
         {
             MenuItem newItem = new MenuItem(konstrutkAction.Alias, konstrutkAction.Name)
             {
