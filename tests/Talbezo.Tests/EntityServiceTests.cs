@@ -92,12 +92,12 @@ public class EntityServiceTests : IClassFixture<TalbezoFactory>
     public void A_save_that_a_handler_cancels_is_unsuccessful_with_its_message()
     {
         using var site = _factory.WithWebHostBuilder(b => b.ConfigureTestServices(s =>
-            s.AddSingleton<INotificationHandler<TalbezoEntitySavingNotification>, RefuseNotes>()));
+            s.AddSingleton<INotificationHandler<TalbezoEntitySavingNotification>, RefuseSaves>()));
 
         var result = Run((s, c) => s.InsertEntity(c.Collections["notes"], new Note { NodeUdi = HomeUdi, Text = "refused" }), site);
 
         Assert.False(result.Success);
-        Assert.Equal("Notes are closed", result.EventMessages.GetAll().Single().Message);
+        Assert.Equal("Saving is closed", result.EventMessages.GetAll().Single().Message);
         Assert.Equal(1, Run((s, c) => s.GetEntityCount(c.Collections["notes"]), site));
     }
 
@@ -110,9 +110,9 @@ public class EntityServiceTests : IClassFixture<TalbezoFactory>
         Assert.Equal("1;Ada Lovelace;ada@example.com;Admin\n3;Grace Hopper;grace@example.com;Admin", Encoding.UTF8.GetString(file.FileBytes));
     }
 
-    private sealed class RefuseNotes : INotificationHandler<TalbezoEntitySavingNotification>
+    internal sealed class RefuseSaves : INotificationHandler<TalbezoEntitySavingNotification>
     {
         public void Handle(TalbezoEntitySavingNotification notification)
-            => notification.CancelOperation(new EventMessage("Notes", "Notes are closed", EventMessageType.Error));
+            => notification.CancelOperation(new EventMessage("Notes", "Saving is closed", EventMessageType.Error));
     }
 }

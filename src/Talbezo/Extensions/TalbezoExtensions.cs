@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Talbezo.Configuration;
 using Umbraco.Cms.Core.Models.Membership;
 using Umbraco.Cms.Core.Security;
+using Umbraco.Extensions;
 
 namespace Talbezo.Extensions;
 
@@ -31,9 +32,6 @@ public static class TalbezoExtensions
             ? property.Type.GetDefaultValue()
             : TypeDescriptor.GetConverter(type).ConvertFromInvariantString(text);
     }
-
-    public static object GetDefaultValue(this Type type)
-        => type.IsValueType ? Activator.CreateInstance(type) : null;
 
     public static IEnumerable<IReadOnlyUserGroup> GetCurrentUserGroups(this IServiceProvider serviceProvider)
         => serviceProvider.GetService<IBackOfficeSecurityAccessor>()?.BackOfficeSecurity?.CurrentUser?.Groups
