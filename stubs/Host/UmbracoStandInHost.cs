@@ -48,6 +48,9 @@ public static class UmbracoStandInHost
         var typeLoader = new TypeLoader(new TypeFinder(loggerFactory.CreateLogger<TypeFinder>(), assemblyProvider, null), loggerFactory.CreateLogger<TypeLoader>(), null);
 
         var services = builder.Services;
+
+        // Core registers its own services as the builder is made; those that need Infrastructure are then replaced.
+        var umbracoBuilder = new UmbracoBuilder(services, builder.Configuration, typeLoader);
         services.AddControllers().ConfigureApplicationPartManager(x =>
         {
             // As Umbraco does: the controllers of every assembly that builds on Umbraco.
@@ -72,9 +75,9 @@ public static class UmbracoStandInHost
             Array.Empty<LocalizedTextServiceSupplementaryFileSource>(),
             new EmbeddedFileProvider(typeof(Constants).Assembly, "Umbraco.Cms.Core.EmbeddedResources.Lang").GetDirectoryContents(string.Empty)));
         services.AddSingleton<IBackOfficeSecurityAccessor, BackOfficeSecurityStandIn>();
+        services.AddSingleton(x => StandInProxy<IEntityService>.Create(ActivatorUtilities.CreateInstance<EntityServiceStandIn>(x)));
         services.AddSingleton(x => StandInProxy<IDataTypeService>.Create(ActivatorUtilities.CreateInstance<DataTypeServiceStandIn>(x)));
         services.AddSingleton(StandInProxy<IManifestParser>.Create(new ManifestParserStandIn()));
-        services.AddSingleton(x => StandInProxy<IEntityService>.Create(ActivatorUtilities.CreateInstance<EntityServiceStandIn>(x)));
 
         var treeControllers = typeLoader.GetTypesWithAttribute<TreeControllerBase, TreeAttribute>().ToList();
         services.AddSingleton(new TreeCollection(() => treeControllers.Select(x => (x, Attribute: x.GetCustomAttribute<TreeAttribute>()!)).Select(x =>
@@ -82,7 +85,7 @@ public static class UmbracoStandInHost
         services.AddSingleton(new UmbracoApiControllerTypeCollection(() => typeLoader.GetTypes<ControllerBase>()));
         services.AddHostedService<ApplicationStartingPublisher>();
 
-        return new UmbracoBuilder(services, builder.Configuration, typeLoader);
+        return umbracoBuilder;
     }
 
     public static WebApplication UseUmbracoStandIn(this WebApplication app)

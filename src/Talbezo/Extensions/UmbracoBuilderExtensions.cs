@@ -2,6 +2,7 @@ using System;
 using Microsoft.Extensions.DependencyInjection;
 using Talbezo.Configuration;
 using Talbezo.Events;
+using Talbezo.Helpers;
 using Talbezo.Licensing;
 using Talbezo.Resolvers;
 using Talbezo.Web;
@@ -46,6 +47,7 @@ public static class UmbracoBuilderExtensions
         builder.Services.AddSingleton<ILicensingFingerprinter>(x => x.GetRequiredService<InstanceIdLicensingFingerprinter>());
         builder.Services.AddSingleton<ILicensingFingerprinter, DomainLicensingFingerprinter>();
         builder.Services.AddSingleton<LicensingService>();
+        builder.Services.AddSingleton<ITalbezoTreeHelper, TalbezoContentTreeHelper>();
 
         builder.AddNotificationHandler<UmbracoApplicationStartingNotification, PublishTalbezoStarting>();
         builder.AddNotificationHandler<TalbezoStartingNotification, CreateUmbracoUIElements>();
@@ -53,6 +55,7 @@ public static class UmbracoBuilderExtensions
         builder.AddNotificationHandler<SendingMediaNotification, RepositionTalbezoContextApps>();
         builder.AddNotificationHandler<SendingMemberNotification, RepositionTalbezoContextApps>();
         builder.AddNotificationHandler<ServerVariablesParsingNotification, InjectTalbezoWebServerVariables>();
+        builder.AddNotificationAsyncHandler<TreeNodesRenderingNotification, InjectTalbezoVirtualSubTrees>();
 
         return builder;
     }
