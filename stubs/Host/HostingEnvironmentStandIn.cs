@@ -4,7 +4,7 @@ using System;
 using System.IO;
 using Microsoft.AspNetCore.Hosting;
 using IHostingEnvironment = Umbraco.Cms.Core.Hosting.IHostingEnvironment;
-using Umbraco.Cms.Core.Hosting;
+using Umbraco.Extensions;
 
 namespace Umbraco.Cms.StandIn;
 
@@ -16,7 +16,7 @@ public class HostingEnvironmentStandIn : IHostingEnvironment
 
     public string SiteName => _webHostEnvironment.ApplicationName;
 
-    public string ApplicationId => _webHostEnvironment.ContentRootPath.GetHashCode().ToString("x8");
+    public string ApplicationId => (SiteName + ApplicationPhysicalPath).GenerateHash();
 
     public string ApplicationPhysicalPath => _webHostEnvironment.ContentRootPath;
 

@@ -3,6 +3,9 @@ using System.IO;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 
+// The hosts share the example's content root, where each start writes the lang file.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Talbezo.Tests;
 
 /// <summary>The example site, on a SQLite file of its own.</summary>

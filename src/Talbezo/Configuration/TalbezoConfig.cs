@@ -15,10 +15,10 @@ public class TalbezoConfig
 
     /// <summary>Every Talbezo tree, in new and in existing sections.</summary>
     public TalbezoLookup<TalbezoTreeConfig> Trees
-        => new(Sections.Values.Concat(WithSections.Values).SelectMany(x => x.Trees.Values), x => x.Alias);
+        => new(Sections.Values.Concat(WithSections.Values).SelectMany(x => x.Trees.Values));
 
     public TalbezoLookup<TalbezoCollectionConfig> Collections
-        => new(SourcedCollections.Select(x => x.Collection), x => x.Alias);
+        => new(SourcedCollections.Select(x => x.Collection));
 
     /// <summary>Collection alias to the section, dashboard or context app holding the collection.</summary>
     public TalbezoLookup<TalbezoCollectionSourceConfig> CollectionSourceMap
@@ -36,7 +36,7 @@ public class TalbezoConfig
     }
 
     public TalbezoLookup<TalbezoVirtualSubTreeConfig> VirtualSubTrees
-        => new(WithSections.Values.SelectMany(x => x.WithTrees.Values).SelectMany(x => x.Children.Values).OfType<TalbezoVirtualSubTreeConfig>(), x => x.Alias);
+        => new(WithSections.Values.SelectMany(x => x.WithTrees.Values).SelectMany(x => x.Children.Values).OfType<TalbezoVirtualSubTreeConfig>());
 
     private IEnumerable<(TalbezoCollectionSourceConfig Source, TalbezoCollectionConfig Collection)> SourcedCollections
         => Sections.Values.Concat<TalbezoCollectionSourceConfig>(WithSections.Values).Concat(Dashboards.Values).Concat(ContextApps.Values)

@@ -23,7 +23,7 @@ public abstract class TalbezoParentItemConfig : TalbezoChildItemConfig
     public TalbezoLookup<TalbezoChildItemConfig> Children { get; } = new();
 
     /// <summary>All the descendants of the item, by alias.</summary>
-    public TalbezoLookup<TalbezoChildItemConfig> Items => new(Descendants, x => x.Alias);
+    public TalbezoLookup<TalbezoChildItemConfig> Items => new(Descendants);
 
     private IEnumerable<TalbezoChildItemConfig> Descendants
         => Children.Values.SelectMany(x => x is TalbezoParentItemConfig parent ? parent.Descendants.Prepend(x) : new[] { x });

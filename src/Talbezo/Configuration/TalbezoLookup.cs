@@ -4,17 +4,17 @@ namespace Talbezo.Configuration;
 
 /// <summary>Configuration items keyed by alias: an unknown alias gives null.</summary>
 public class TalbezoLookup<T> : Dictionary<string, T>
-    where T : class
+    where T : TalbezoItemConfig
 {
     public TalbezoLookup()
     {
     }
 
-    public TalbezoLookup(IEnumerable<T> items, System.Func<T, string> aliasOf)
+    public TalbezoLookup(IEnumerable<T> items)
     {
         foreach (var item in items)
         {
-            base[aliasOf(item)] = item;
+            base[item.Alias] = item;
         }
     }
 

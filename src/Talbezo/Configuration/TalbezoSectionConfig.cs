@@ -27,7 +27,7 @@ public class TalbezoSectionConfig : TalbezoCollectionSourceConfig, ITalbezoSecti
     public TalbezoLookup<TalbezoTreeConfig> Trees { get; } = new();
 
     public override TalbezoLookup<TalbezoCollectionConfig> Collections
-        => new(Trees.Values.SelectMany(x => x.Items.Values).OfType<TalbezoCollectionConfig>(), x => x.Alias);
+        => new(Trees.Values.SelectMany(x => x.Items.Values).OfType<TalbezoCollectionConfig>());
 
     public TalbezoTreeConfig AddTree(TalbezoTreeConfig tree)
     {
@@ -43,7 +43,7 @@ public class TalbezoWithSectionConfig : TalbezoSectionConfig
     public TalbezoLookup<TalbezoWithTreeConfig> WithTrees { get; } = new();
 
     public override TalbezoLookup<TalbezoCollectionConfig> Collections
-        => new(base.Collections.Values.Concat(WithTrees.Values.SelectMany(x => x.Items.Values).OfType<TalbezoCollectionConfig>()), x => x.Alias);
+        => new(base.Collections.Values.Concat(WithTrees.Values.SelectMany(x => x.Items.Values).OfType<TalbezoCollectionConfig>()));
 
     public TalbezoWithTreeConfig AddWithTree(TalbezoWithTreeConfig tree)
     {
@@ -69,7 +69,7 @@ public class TalbezoTreeConfig : TalbezoParentItemConfig, ITalbezoTreeConfig
 
     public string SectionAlias => Parent?.Alias;
 
-    public TalbezoLookup<TalbezoTreeGroupConfig> Groups => new(Children.Values.OfType<TalbezoTreeGroupConfig>(), x => x.Alias);
+    public TalbezoLookup<TalbezoTreeGroupConfig> Groups => new(Children.Values.OfType<TalbezoTreeGroupConfig>());
 }
 
 /// <summary>An existing Umbraco tree: its children are virtual sub trees.</summary>
