@@ -50,12 +50,7 @@ public class TalbezoEntityService
 
     public PagedResult<object> FindEntities(TalbezoCollectionConfig collection, object parentId, int pageNumber, int pageSize, string query, IDictionary<string, string> filters, string dataViewAlias, string orderBy, string orderDirection)
     {
-        var clauses = new List<Func<ParameterExpression, Expression>>();
-        if (parentId != null && collection.ForeignKeyProperty != null)
-        {
-            clauses.Add(x => Equal(x, collection.ForeignKeyProperty, parentId));
-        }
-
+        var clauses = ParentClauses(collection, parentId);
         if (!string.IsNullOrWhiteSpace(query) && collection.SearchableProperties.Count > 0)
         {
             var contains = typeof(string).GetMethod(nameof(string.Contains), new[] { typeof(string) })!;
@@ -88,12 +83,8 @@ public class TalbezoEntityService
     public long GetCardValue(TalbezoCollectionConfig collection, string cardAlias, object parentId)
     {
         var card = collection.Cards.FirstOrDefault(x => x.Alias == cardAlias) ?? throw new ApplicationException($"No card found with the alias `{cardAlias}`");
-        var clauses = new List<Func<ParameterExpression, Expression>> { x => Body(card.WhereClause, x) };
-        if (parentId != null && collection.ForeignKeyProperty != null)
-        {
-            clauses.Add(x => Equal(x, collection.ForeignKeyProperty, parentId));
-        }
-
+        var clauses = ParentClauses(collection, parentId);
+        clauses.Add(x => Body(card.WhereClause, x));
         return Repository(collection).Count(Where(collection, clauses.ToArray()));
     }
 
@@ -143,6 +134,18 @@ public class TalbezoEntityService
         var action = (ITalbezoAction)ActivatorUtilities.CreateInstance(_serviceProvider, actionConfig.ActionType);
         var typedIds = (ids ?? Array.Empty<object>()).Select(x => x.AsPropertyType(collection.IdProperty)).ToArray();
         return action.Execute(collection.Alias, typedIds, settings);
+    }
+
+    /// <summary>The clause that keeps to the parent's entities, where a parent is given and the collection has a foreign key.</summary>
+    private static List<Func<ParameterExpression, Expression>> ParentClauses(TalbezoCollectionConfig collection, object parentId)
+    {
+        var clauses = new List<Func<ParameterExpression, Expression>>();
+        if (parentId != null && collection.ForeignKeyProperty != null)
+        {
+            clauses.Add(x => Equal(x, collection.ForeignKeyProperty, parentId));
+        }
+
+        return clauses;
     }
 
     private static Expression Equal(ParameterExpression x, TalbezoPropertyConfig property, object value)
