@@ -140,16 +140,17 @@ public class ApiTests : IClassFixture<TalbezoFactory>
     }
 
     [Fact]
-    public async Task Save_without_the_permission_is_not_made()
+    public async Task Save_and_delete_without_the_permission_are_not_made()
     {
         using var site = new TalbezoFactory();
         foreach (var collection in site.Services.GetRequiredService<TalbezoConfig>().Collections.Values)
         {
-            collection.CanCreateExpression = _ => false;
+            collection.CanCreateExpression = collection.CanDeleteExpression = _ => false;
         }
 
         var client = site.CreateClient();
-        Assert.Equal(HttpStatusCode.OK, (await PostForm(client, "SaveEntity", Person("people", null, "Not Saved"))).StatusCode);
+        Assert.Equal(HttpStatusCode.InternalServerError, (await PostForm(client, "SaveEntity", Person("people", null, "Not Saved"))).StatusCode);
+        Assert.Equal(HttpStatusCode.InternalServerError, (await client.DeleteAsync($"{Api}DeleteEntity?collectionAlias=people&id=1")).StatusCode);
         Assert.Equal(5, (int)await TreeTests.GetJson(client, Api + "GetEntityCount?collectionAlias=people"));
     }
 

@@ -329,6 +329,10 @@ namespace Talbezo.Web.Controllers.Api
 
                 entity = saveResult.Model;
             }
+            else
+            {
+                throw new UnauthorizedAccessException("Save not allowed");
+            }
 
             var editResult = _mapperContext.EntityMapper.ToEditModel(new TalbezoEntityMapper.EditModelMappingContext
             {
@@ -351,6 +355,16 @@ namespace Talbezo.Web.Controllers.Api
         public ActionResult DeleteEntity(string collectionAlias, string id)
         {
             var collectionConfig = _config.Collections[collectionAlias] ?? throw new ApplicationException($"No collection found with the alias `{collectionAlias}`");
+
+            var permissionCtx = new TalbezoCollectionPermissionContext
+            {
+                UserGroups = HttpContext.RequestServices.GetCurrentUserGroups(),
+                ServiceProvider = HttpContext.RequestServices,
+            };
+            if (!collectionConfig.CanDeleteExpression.Invoke(permissionCtx))
+            {
+                throw new UnauthorizedAccessException("Delete not allowed");
+            }
 
             _entityService.DeleteEntity(collectionConfig, id);
 
