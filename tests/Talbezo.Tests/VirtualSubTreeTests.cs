@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Abstractions;
+using Microsoft.AspNetCore.Mvc.RazorPages;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Primitives;
 using Umbraco.Cms.Core.Events;
@@ -14,9 +18,17 @@ namespace Talbezo.Tests;
 public class VirtualSubTreeTests : IClassFixture<TalbezoFactory>
 {
     private const string ProjectsKey = "5b9e2d140c7f4b8aa1e36d2f4c8b9e02";
-    private readonly TalbezoFactory _factory;
+    private WebApplicationFactory<Program> _factory;
 
     public VirtualSubTreeTests(TalbezoFactory factory) => _factory = factory;
+
+    /// <summary>A Razor page, listed before the controllers' actions.</summary>
+    private class RazorPageFirst : IActionDescriptorProvider
+    {
+        public int Order => -2000;
+        public void OnProvidersExecuting(ActionDescriptorProviderContext context) => context.Results.Add(new PageActionDescriptor { RelativePath = "/Pages/Index.cshtml" });
+        public void OnProvidersExecuted(ActionDescriptorProviderContext context) { }
+    }
 
     /// <summary>Renders the children of a content node, as Umbraco's content tree does within its request.</summary>
     private async Task<TreeNodeCollection> RenderContentTree(string id, string use, params TreeNode[] children)
@@ -42,6 +54,15 @@ public class VirtualSubTreeTests : IClassFixture<TalbezoFactory>
 
         Assert.Equal(new[] { "projectNotes", "2001" }, nodes.Select(x => x.Id.ToString()));
         Assert.Equal($"content/talbezo/list/content__content__{ProjectsKey}!projectNotes", nodes[0].RoutePath);
+    }
+
+    [Fact]
+    public async Task The_sub_tree_is_shown_beside_razor_pages()
+    {
+        using var site = _factory.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddSingleton<IActionDescriptorProvider, RazorPageFirst>()));
+        _factory = site;
+
+        Assert.Equal("projectNotes", (await RenderContentTree("1051", "main", Node("2001")))[0].Id.ToString());
     }
 
     [Fact]

@@ -178,7 +178,7 @@ namespace Talbezo.Web.Events.Handlers
                     routeData.Values[kvp.Key] = kvp.Value;
                 }
             }
-            var actionDescriptor = _actionDescriptorCollectionProvider.ActionDescriptors.Items.Cast<ControllerActionDescriptor>().First(x => x.ControllerName.Equals(controllerName) && x.ActionName == action);
+            var actionDescriptor = _actionDescriptorCollectionProvider.ActionDescriptors.Items.OfType<ControllerActionDescriptor>().First(x => x.ControllerName.Equals(controllerName) && x.ActionName == action);
             var actionContext = new ActionContext(_httpContextAccessor.HttpContext, routeData, actionDescriptor);
             var controllerContext = new ControllerContext(actionContext);
             var controller = (ControllerBase)_controllerFactory.CreateController(controllerContext);
