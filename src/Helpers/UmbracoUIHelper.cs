@@ -218,17 +218,17 @@ namespace Talbezo.Web.Helpers
 
                     if (cfg.RelativePosition != null)
                     {
-                        var postiionIndex = items.FindIndex(x => x.Alias == cfg.RelativePosition.TargetAlias);
-                        if (postiionIndex != -1)
+                        var positionIndex = items.FindIndex(x => x.Alias == cfg.RelativePosition.TargetAlias);
+                        if (positionIndex != -1)
                         {
                             if (cfg.RelativePosition.Type == TalbezoRelativePositionType.Before)
                             {
-                                items.Insert(postiionIndex, newItem);
+                                items.Insert(positionIndex, newItem);
                                 inserted = true;
                             }
-                            else if (postiionIndex < items.Count - 1)
+                            else if (positionIndex < items.Count - 1)
                             {
-                                items.Insert(postiionIndex + 1, newItem);
+                                items.Insert(positionIndex + 1, newItem);
                                 inserted = true;
                             }
                         }
@@ -287,17 +287,17 @@ namespace Talbezo.Web.Helpers
 
                     if (cfg.RelativePosition != null)
                     {
-                        var postiionIndex = items.FindIndex(x => x.Alias == cfg.RelativePosition.TargetAlias);
-                        if (postiionIndex != -1)
+                        var positionIndex = items.FindIndex(x => x.Alias == cfg.RelativePosition.TargetAlias);
+                        if (positionIndex != -1)
                         {
                             if (cfg.RelativePosition.Type == TalbezoRelativePositionType.Before)
                             {
-                                items.Insert(postiionIndex, newItem);
+                                items.Insert(positionIndex, newItem);
                                 inserted = true;
                             }
-                            else if (postiionIndex < items.Count - 1)
+                            else if (positionIndex < items.Count - 1)
                             {
-                                items.Insert(postiionIndex + 1, newItem);
+                                items.Insert(positionIndex + 1, newItem);
                                 inserted = true;
                             }
                         }
@@ -372,28 +372,27 @@ namespace Talbezo.Web.Helpers
 
                     if (cfg.RelativePosition != null)
                     {
-                        var tree = items.FindIndex(x => x.TreeAlias == cfg.RelativePosition.TargetAlias);
-                        if (tree != -1)
+                        var positionIndex = items.FindIndex(x => x.TreeAlias == cfg.RelativePosition.TargetAlias);
+                        if (positionIndex != -1)
                         {
-                            var copyMe = items[tree];
-
-                            var newItem = new Tree(sortOrder: 0, applicationAlias: cfg.SectionAlias, group: copyMe.TreeGroup, alias: cfg.Alias, title: cfg.Name, use: TreeUse.Main, treeControllerType: typeof(TalbezoTreeController), isSingleNodeTree: false);
+                            var newItem = new Tree(sortOrder: 0, applicationAlias: cfg.SectionAlias, group: items[positionIndex].TreeGroup, alias: cfg.Alias, title: cfg.Name, use: TreeUse.Main, treeControllerType: typeof(TalbezoTreeController), isSingleNodeTree: false);
 
                             if (cfg.RelativePosition.Type == TalbezoRelativePositionType.Before)
                             {
-                                items.Insert(tree, newItem);
+                                items.Insert(positionIndex, newItem);
                                 inserted = true;
                             }
-                            else if (tree < items.Count - 1)
+                            else if (positionIndex < items.Count - 1)
                             {
-                                items.Insert(tree + 1, newItem);
+                                items.Insert(positionIndex + 1, newItem);
                                 inserted = true;
                             }
                         }
                     }
                     if (!inserted)
                     {
-                        var newItem = new Tree(sortOrder: 0, applicationAlias: cfg.SectionAlias, group: cfg.GroupAlias, alias: cfg.Alias, title: cfg.Name, use: TreeUse.Main, treeControllerType: typeof(TalbezoTreeController), isSingleNodeTree: false); items.Add(newItem);
+                        var newItem = new Tree(sortOrder: 0, applicationAlias: cfg.SectionAlias, group: cfg.GroupAlias, alias: cfg.Alias, title: cfg.Name, use: TreeUse.Main, treeControllerType: typeof(TalbezoTreeController), isSingleNodeTree: false);
+                        items.Add(newItem);
                     }
                 });
 

@@ -13,16 +13,16 @@ namespace Talbezo.Web.Factories;
 internal class TalbezoContextAppFactory : IContentAppFactory
 {
     private readonly TalbezoContextAppConfig _config;
-    private readonly ITalbezoNodeUdiResolver _nodeUdiResovler;
+    private readonly ITalbezoNodeUdiResolver _nodeUdiResolver;
     private readonly ScopedExecutionContext _scopedContext;
 
     public TalbezoContextAppFactory(
         TalbezoContextAppConfig config,
-        ITalbezoNodeUdiResolver nodeUdiResovler,
+        ITalbezoNodeUdiResolver nodeUdiResolver,
         ScopedExecutionContext scopedContext)
     {
         _config = config;
-        _nodeUdiResovler = nodeUdiResovler;
+        _nodeUdiResolver = nodeUdiResolver;
         _scopedContext = scopedContext;
     }
 
@@ -55,7 +55,7 @@ internal class TalbezoContextAppFactory : IContentAppFactory
             View = "/App_Plugins/Talbezo/backoffice/talbezo/contextapp.html",
             ViewModel = new TalbezoContextAppViewModel
             {
-                NodeUdi = _nodeUdiResovler.Resolve(umbracoEntity).ToString(),
+                NodeUdi = _nodeUdiResolver.Resolve(umbracoEntity).ToString(),
                 RelativePosition = _config.RelativePosition is null
                     ? null
                     : new TalbezoContextAppRelativePositionViewModel

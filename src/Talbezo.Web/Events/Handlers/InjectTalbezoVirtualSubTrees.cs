@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using Umbraco.Cms.Core;
 using Umbraco.Cms.Core.Events;
 using Umbraco.Cms.Core.Notifications;
 using Umbraco.Extensions;
@@ -88,11 +89,11 @@ namespace Talbezo.Web.Events.Handlers
                 {
                     var apiControllerId = _treeHelpers.FirstOrDefault(x => x.TreeAlias == notification.TreeAlias)?.GetUniqueId(notification.Id, notification.QueryString) ?? notification.Id;
 
-                    var queryString = notification.QueryString?.ToDictionary(x => x.Key, x => x.Value) ?? new Dictionary<string, StringValues>();
-                    queryString["id"] = StringValues.Empty;
-                    queryString["kvst"] = item.Alias;
-                    queryString["parentTreeId"] = item.SectionAlias + "__" + item.TreeAlias + "__" + apiControllerId;
-                    var querystring = new FormCollection(queryString);
+                    var queryValues = notification.QueryString?.ToDictionary(x => x.Key, x => x.Value) ?? new Dictionary<string, StringValues>();
+                    queryValues["id"] = StringValues.Empty;
+                    queryValues["kvst"] = item.Alias;
+                    queryValues["parentTreeId"] = item.SectionAlias + "__" + item.TreeAlias + "__" + apiControllerId;
+                    var querystring = new FormCollection(queryValues);
 
                     var treeNodeCollectionResult = await GetApiControllerProxy(typeof(TalbezoTreeController), "GetNodes", querystring);
 
@@ -104,7 +105,7 @@ namespace Talbezo.Web.Events.Handlers
                     else
                     {
                         var treeController = (TreeControllerBase?)treeNodeCollectionResult.Value;
-                        nodes = treeController is not null ? (await treeController.GetNodes("-1", querystring)).Value : null;
+                        nodes = treeController is not null ? (await treeController.GetNodes(Constants.System.RootString, querystring)).Value : null;
                     }
 
                     if (nodes is not null)
@@ -134,9 +135,9 @@ namespace Talbezo.Web.Events.Handlers
 
                 foreach (var node in notification.Nodes.Where(x => !x.HasChildren))
                 {
-                    var ctx2 = new TalbezoVirtualSubTreeFilterContext() { Source = new TalbezoNodeContext() { Id = node.Id?.ToString(), SectionAlias = sectionAlias, TreeAlias = notification.TreeAlias, QueryString = notification.QueryString }, UserGroups = GetCurrentUserGroups(), ServiceProvider = services };
+                    var nodeCtx = new TalbezoVirtualSubTreeFilterContext() { Source = new TalbezoNodeContext() { Id = node.Id?.ToString(), SectionAlias = sectionAlias, TreeAlias = notification.TreeAlias, QueryString = notification.QueryString }, UserGroups = GetCurrentUserGroups(), ServiceProvider = services };
 
-                    if (_talbezoConfig.Value.VirtualSubTrees.Values.Any(x => x.Items.Count > 0 && x.SectionAlias == sectionAlias && x.TreeAlias == notification.TreeAlias && x.VisibilityExpression != null && x.VisibilityExpression.Invoke(ctx2)))
+                    if (_talbezoConfig.Value.VirtualSubTrees.Values.Any(x => x.Items.Count > 0 && x.SectionAlias == sectionAlias && x.TreeAlias == notification.TreeAlias && x.VisibilityExpression != null && x.VisibilityExpression.Invoke(nodeCtx)))
                     {
                         node.HasChildren = true;
                     }

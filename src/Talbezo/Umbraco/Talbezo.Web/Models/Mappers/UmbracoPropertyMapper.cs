@@ -72,13 +72,13 @@ namespace Talbezo.Web.Models.Mappers
                 trimmedCollectionSourceAlias = trimmedCollectionSourceAlias.Substring(Math.Max(0, trimmedCollectionSourceAlias.Length - 4));
                 trimmedPropertyAlias = trimmedPropertyAlias.Substring(Math.Max(0, trimmedPropertyAlias.Length - 4));
 
-                string input = $"{entityId}_{trimmedCollectionAlias}_{trimmedCollectionSourceAlias}";
-                string input2 = $"{trimmedPropertyAlias}_{trimmedCollectionAlias}_{trimmedCollectionSourceAlias}";
+                string contentKeySource = $"{entityId}_{trimmedCollectionAlias}_{trimmedCollectionSourceAlias}";
+                string propertyTypeKeySource = $"{trimmedPropertyAlias}_{trimmedCollectionAlias}_{trimmedCollectionSourceAlias}";
 
                 var propData = new ContentPropertyData(prop.Value, dataType.Configuration)
                 {
-                    ContentKey = entityId is Guid guid1 ? guid1 : input.EncodeAsGuid(),
-                    PropertyTypeKey = input2.EncodeAsGuid(),
+                    ContentKey = entityId is Guid entityKey ? entityKey : contentKeySource.EncodeAsGuid(),
+                    PropertyTypeKey = propertyTypeKeySource.EncodeAsGuid(),
                     Files = propertyFiles,
                 };
                 return valueEditor.FromEditor(propData, currentValue);
