@@ -132,7 +132,7 @@ namespace Talbezo.Web.Controllers.Api
                     Name = c.NamePlural,
                     DataViews = c?.DataViewsBuilder?.Resolve(sp)?.GetDataViews() ?? Array.Empty<TalbezoDataViewSummary>(),
                 }),
-            }) as IEnumerable<object>;
+            });
 
             return Ok(model);
         }
@@ -263,7 +263,6 @@ namespace Talbezo.Web.Controllers.Api
             }
 
             var idPropConfig = collectionConfig.IdProperty;
-            idPropConfig.Type.GetDefaultValue();
 
             postModel.Id = postModel.Id.AsPropertyType(idPropConfig);
             postModel.ParentId = postModel.ParentId?.AsPropertyType(collectionConfig.ForeignKeyProperty);
@@ -397,12 +396,12 @@ namespace Talbezo.Web.Controllers.Api
             var collectionConfig = _config.Collections[collectionAlias] ?? throw new ApplicationException($"No collection found with the alias `{collectionAlias}`");
 
             object model = null;
-            if (Enum.TryParse(typeof(TalbezoActionType), settingsSourceType, out var type))
+            if (Enum.TryParse<TalbezoActionType>(settingsSourceType, out var type))
             {
                 var actionConfig = collectionConfig.Actions[settingsSourceAlias];
                 if (actionConfig != null)
                 {
-                    var actionVisibilityCtx = new TalbezoActionVisibilityContext((TalbezoActionType)type, GetCurrentUserGroups(), HttpContext.RequestServices);
+                    var actionVisibilityCtx = new TalbezoActionVisibilityContext(type, GetCurrentUserGroups(), HttpContext.RequestServices);
                     if (!actionConfig.VisibilityExpression.Invoke(actionVisibilityCtx))
                     {
                         throw new UnauthorizedAccessException("Action not allowed");
