@@ -18,7 +18,7 @@ namespace Talbezo.Tests;
 public class VirtualSubTreeTests : IClassFixture<TalbezoFactory>
 {
     private const string ProjectsKey = "5b9e2d140c7f4b8aa1e36d2f4c8b9e02";
-    private WebApplicationFactory<Program> _factory;
+    private readonly TalbezoFactory _factory;
 
     public VirtualSubTreeTests(TalbezoFactory factory) => _factory = factory;
 
@@ -31,17 +31,17 @@ public class VirtualSubTreeTests : IClassFixture<TalbezoFactory>
     }
 
     /// <summary>Renders the children of a content node, as Umbraco's content tree does within its request.</summary>
-    private async Task<TreeNodeCollection> RenderContentTree(string id, string use, params TreeNode[] children)
+    private static async Task<TreeNodeCollection> RenderContentTree(WebApplicationFactory<Program> site, string id, string use, params TreeNode[] children)
     {
         var query = new Dictionary<string, StringValues> { ["id"] = id, ["application"] = "content", ["tree"] = "content", ["use"] = use };
-        using var scope = _factory.Services.CreateScope();
+        using var scope = site.Services.CreateScope();
         var httpContext = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
         httpContext.Request.QueryString = QueryString.Create(query);
-        _factory.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = httpContext;
+        site.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = httpContext;
 
         var nodes = new TreeNodeCollection();
         nodes.AddRange(children);
-        await _factory.Services.GetRequiredService<IEventAggregator>().PublishAsync(new TreeNodesRenderingNotification(nodes, new FormCollection(query), "content", id));
+        await site.Services.GetRequiredService<IEventAggregator>().PublishAsync(new TreeNodesRenderingNotification(nodes, new FormCollection(query), "content", id));
         return nodes;
     }
 
@@ -50,7 +50,7 @@ public class VirtualSubTreeTests : IClassFixture<TalbezoFactory>
     [Fact]
     public async Task A_content_node_that_the_sub_tree_shows_under_gets_its_collections()
     {
-        var nodes = await RenderContentTree("1051", "main", Node("2001"));
+        var nodes = await RenderContentTree(_factory, "1051", "main", Node("2001"));
 
         Assert.Equal(new[] { "projectNotes", "2001" }, nodes.Select(x => x.Id.ToString()));
         Assert.Equal($"content/talbezo/list/content__content__{ProjectsKey}!projectNotes", nodes[0].RoutePath);
@@ -60,18 +60,17 @@ public class VirtualSubTreeTests : IClassFixture<TalbezoFactory>
     public async Task The_sub_tree_is_shown_beside_razor_pages()
     {
         using var site = _factory.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddSingleton<IActionDescriptorProvider, RazorPageFirst>()));
-        _factory = site;
 
-        Assert.Equal("projectNotes", (await RenderContentTree("1051", "main", Node("2001")))[0].Id.ToString());
+        Assert.Equal("projectNotes", (await RenderContentTree(site, "1051", "main", Node("2001")))[0].Id.ToString());
     }
 
     [Fact]
     public async Task The_sub_tree_is_left_out_of_dialogs_and_other_nodes_and_marks_the_leaves_it_shows_under()
     {
-        Assert.Single(await RenderContentTree("1051", "dialog", Node("2001")));
-        Assert.Single(await RenderContentTree("1050", "main", Node("2001")));
+        Assert.Single(await RenderContentTree(_factory, "1051", "dialog", Node("2001")));
+        Assert.Single(await RenderContentTree(_factory, "1050", "main", Node("2001")));
 
-        var home = await RenderContentTree("-1", "main", Node("1050"), Node("1051"));
+        var home = await RenderContentTree(_factory, "-1", "main", Node("1050"), Node("1051"));
         Assert.Equal(new[] { false, true }, home.Select(x => x.HasChildren));
     }
 
